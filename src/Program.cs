@@ -52,7 +52,6 @@ static class Program
         {
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
 
             AppLogger.Log($"=== SyvoNia Client {UpdateService.CurrentVersion} gestartet ===");
 

@@ -71,7 +71,7 @@ public class SearchWindow : Form
             Location = new Point(45, 12),
             Size = new Size(700, 30),
             Font = new Font("Segoe UI", 11f),
-            PlaceholderText = "Dateiname eingeben... (mind. 2 Zeichen, Leerzeichen erlaubt)",
+            AccessibleDescription = "Dateiname eingeben... (mind. 2 Zeichen, Leerzeichen erlaubt)",
             Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right
         };
         _searchBox.TextChanged += SearchBox_TextChanged;
@@ -276,7 +276,7 @@ public class SearchWindow : Form
         var response = await http.GetAsync(url, ct);
         // The body is read before EnsureSuccessStatusCode so that error responses are logged with
         // their content too.
-        var content = await response.Content.ReadAsStringAsync(ct);
+        var content = await response.Content.ReadAsStringAsync();
         sw.Stop();
         
         DebugLogger.LogResponse("GET", url, (int)response.StatusCode, content, sw.ElapsedMilliseconds);

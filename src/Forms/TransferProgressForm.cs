@@ -105,7 +105,7 @@ namespace SyvoNia.Forms
             lblSpeed.Text = $"{speedText}{etaText}";
             // ProgressBar.Value throws outside 0..100, so it is clamped. The percent label still
             // shows the raw value.
-            progressBar.Value = Math.Clamp(transfer.Percentage, 0, 100);
+            progressBar.Value = Math.Max(0, Math.Min(transfer.Percentage, 100));
             lblPercent.Text = $"{transfer.Percentage}%";
             
             // Abbruch-Button aktivieren

@@ -236,7 +236,7 @@ public class ApiClient
     /// </summary>
     public async Task<bool?> ExistsAsync(string share, string relativePath)
     {
-        var encoded = string.Join("/", relativePath.Split('/', StringSplitOptions.RemoveEmptyEntries)
+        var encoded = string.Join("/", relativePath.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries)
                                                     .Select(Uri.EscapeDataString));
         var url = $"{_baseUrl}/webdav/{Uri.EscapeDataString(share)}/{encoded}";
         try

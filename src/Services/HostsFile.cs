@@ -76,7 +76,7 @@ namespace SyvoNia.Services
                 // An empty dictionary becomes "-", which makes the elevated side remove the
                 // section. The "runas" verb needs UseShellExecute and raises the UAC prompt. A
                 // declined prompt throws and ends in false.
-                var psi = new ProcessStartInfo(Environment.ProcessPath!,
+                var psi = new ProcessStartInfo(System.Reflection.Assembly.GetEntryAssembly()!.Location,
                     "--hosts-apply " + (arg.Length == 0 ? "-" : arg))
                 {
                     UseShellExecute = true,
@@ -110,9 +110,9 @@ namespace SyvoNia.Services
                 if (arg != "-")
                 {
                     var raw = Encoding.UTF8.GetString(Convert.FromBase64String(arg));
-                    foreach (var pair in raw.Split(';', StringSplitOptions.RemoveEmptyEntries))
+                    foreach (var pair in raw.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
                     {
-                        var idx = pair.Split('=', 2);
+                        var idx = pair.Split(new[] { '=' }, 2);
                         if (idx.Length != 2 || !ValidIp.IsMatch(idx[0]) || !ValidHost.IsMatch(idx[1]))
                             return 2;
                         // The dictionary ignores case, so a later duplicate host overwrites the

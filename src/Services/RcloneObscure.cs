@@ -16,7 +16,8 @@ public static class RcloneObscure
     public static string Obscure(string plain)
     {
         byte[] plaintext = Encoding.UTF8.GetBytes(plain);
-        byte[] iv = RandomNumberGenerator.GetBytes(16);
+        byte[] iv = new byte[16];
+        using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(iv);
 
         // Output layout is the 16-byte IV followed by ciphertext of the same length as the UTF-8
         // input.
@@ -39,7 +40,7 @@ public static class RcloneObscure
         byte[] buf = Convert.FromBase64String(b64);
         // Input shorter than 16 decoded bytes gives a negative length and throws here.
         byte[] plain = new byte[buf.Length - 16];
-        Ctr(buf[..16], buf[16..], plain, 0);
+        Ctr(buf.Take(16).ToArray(), buf.Skip(16).ToArray(), plain, 0);
         return Encoding.UTF8.GetString(plain);
     }
 
@@ -47,13 +48,16 @@ public static class RcloneObscure
     {
         using var aes = Aes.Create();
         aes.Key = Key;
+        aes.Mode = CipherMode.ECB;
+        aes.Padding = PaddingMode.None;
+        using var ecb = aes.CreateEncryptor();
 
         var counter = (byte[])iv.Clone();
         byte[] ks = new byte[16];
 
         for (int pos = 0; pos < input.Length; pos += 16)
         {
-            aes.EncryptEcb(counter, ks, PaddingMode.None);
+            ecb.TransformBlock(counter, 0, 16, ks, 0);
             // The last block may be partial; only its used keystream bytes are XORed.
             int blockLimit = Math.Min(16, input.Length - pos);
             for (int i = 0; i < blockLimit; i++)

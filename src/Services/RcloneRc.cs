@@ -10,7 +10,15 @@ public static class RcloneRc
     /// <summary>
     /// Generated once per process, so every child started through Apply and every client share it.
     /// </summary>
-    public static string Pass { get; } = Convert.ToHexString(RandomNumberGenerator.GetBytes(24));
+    public static string Pass { get; } = BitConverter.ToString(RandomBytes(24)).Replace("-", "");
+
+    private static byte[] RandomBytes(int count)
+    {
+        var bytes = new byte[count];
+        using var rng = RandomNumberGenerator.Create();
+        rng.GetBytes(bytes);
+        return bytes;
+    }
 
     public static void Apply(System.Diagnostics.ProcessStartInfo psi)
     {

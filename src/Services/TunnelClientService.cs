@@ -39,7 +39,7 @@ public sealed class TunnelClientService : IDisposable
     private readonly CancellationTokenSource _cts = new();
     private readonly ConcurrentDictionary<string, (bool direct, DateTime at)> _route = new();
     private readonly ConcurrentDictionary<string, int> _open = new();
-    private readonly HttpMessageInvoker _invoker;
+    private readonly IWebProxy? _proxy;
     // Vorrat an fertig aufgebauten Tunnel-Verbindungen: im Normalbetrieb verzoegert ein
     // frischer Handshake vor jeder Browser-Anfrage den Seitenaufbau um Sekunden.
     private readonly ConcurrentDictionary<string, ConcurrentQueue<(ClientWebSocket ws, DateTime at)>> _pool = new();
@@ -58,27 +58,27 @@ public sealed class TunnelClientService : IDisposable
         _serverUrl = serverUrl.TrimEnd('/');
         _username = username;
         _password = password;
-        var handler = new SocketsHttpHandler
-        {
-            ConnectTimeout = TimeSpan.FromSeconds(10)
-        };
         // Die WebSocket-Verbindung muss ueber denselben Proxy laufen wie die API.
         try
         {
             var serverUri = new Uri(_serverUrl);
-            var proxyUri = HttpClient.DefaultProxy.GetProxy(serverUri);
-            if (proxyUri == null || proxyUri == serverUri || HttpClient.DefaultProxy.IsBypassed(serverUri))
-                handler.UseProxy = false;
+            var proxyUri = WebRequest.DefaultWebProxy?.GetProxy(serverUri);
+            if (proxyUri == null || proxyUri == serverUri || WebRequest.DefaultWebProxy!.IsBypassed(serverUri))
+                _proxy = null;
             else
             {
-                handler.Proxy = new WebProxy(proxyUri);
+                _proxy = new WebProxy(proxyUri);
                 AppLogger.Log($"[Tunnel] Proxy: {proxyUri}");
             }
         }
-        catch { handler.UseProxy = false; }
+        catch { _proxy = null; }
+        // Interne Server-URL: Zertifikat dieses Hosts wie beim ApiClient nicht pruefen.
         if (ApiClient.IsInternalUrl(serverUrl))
-            handler.SslOptions.RemoteCertificateValidationCallback = (_, _, _, _) => true;
-        _invoker = new HttpMessageInvoker(handler);
+        {
+            var host = new Uri(_serverUrl).Host;
+            ServicePointManager.ServerCertificateValidationCallback = (sender, _, _, errors) =>
+                errors == System.Net.Security.SslPolicyErrors.None || (sender as HttpWebRequest)?.RequestUri.Host == host;
+        }
     }
 
     /// <summary>
@@ -159,13 +159,13 @@ public sealed class TunnelClientService : IDisposable
                         var dir = Path.Combine(AppConfig.AppDir, "icons");
                         Directory.CreateDirectory(dir);
                         icon = Path.Combine(dir, string.Concat(t.Name.Split(Path.GetInvalidFileNameChars())) + ".ico");
-                        await File.WriteAllBytesAsync(icon, data);
+                        File.WriteAllBytes(icon, data);
                     }
                 }
                 var url = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), name + ".url");
                 var body = "[InternetShortcut]\r\nURL=" + t.Url + "\r\n" +
                            (icon != null ? "IconFile=" + icon + "\r\nIconIndex=0\r\n" : "");
-                await File.WriteAllTextAsync(url, body, Encoding.ASCII);
+                File.WriteAllText(url, body, Encoding.ASCII);
                 File.AppendAllText(marker, key + Environment.NewLine);
                 AppLogger.Log($"[Tunnel] Desktop-Symbol „{name}“ angelegt ({t.Url})");
             }
@@ -178,7 +178,7 @@ public sealed class TunnelClientService : IDisposable
 
     public string StatusText(TunnelInfo t)
     {
-        int open = _open.GetValueOrDefault(t.Name);
+        _open.TryGetValue(t.Name, out var open);
         string route = _route.TryGetValue(t.Name, out var r) ? (r.direct ? "direkt im Firmennetz" : "über SyvoNia") : "bereit";
         if (!HostsReady) return "nicht eingerichtet";
         return route + (open > 0 ? $", {open} Verbindung(en)" : "");
@@ -189,7 +189,7 @@ public sealed class TunnelClientService : IDisposable
         while (!_cts.IsCancellationRequested)
         {
             TcpClient client;
-            try { client = await listener.AcceptTcpClientAsync(_cts.Token); }
+            try { client = await listener.AcceptTcpClientAsync(); }
             catch { break; }
             _ = HandleAsync(client, t, port);
         }
@@ -204,7 +204,7 @@ public sealed class TunnelClientService : IDisposable
             if (await IsDirectAsync(t, port))
             {
                 using var direct = new TcpClient { NoDelay = true };
-                await direct.ConnectAsync(t.Address, port, _cts.Token);
+                await direct.ConnectAsync(t.Address, port);
                 await PipeAsync(local.GetStream(), direct.GetStream());
                 return;
             }
@@ -238,7 +238,10 @@ public sealed class TunnelClientService : IDisposable
                           $"/api/tunnel/{Uri.EscapeDataString(t.Name)}/{port}");
         try
         {
-            await ws.ConnectAsync(url, _invoker, _cts.Token);
+            ws.Options.Proxy = _proxy;
+            using var connectCts = CancellationTokenSource.CreateLinkedTokenSource(_cts.Token);
+            connectCts.CancelAfter(TimeSpan.FromSeconds(10));
+            await ws.ConnectAsync(url, connectCts.Token);
             return ws;
         }
         catch
@@ -290,8 +293,9 @@ public sealed class TunnelClientService : IDisposable
     /// <summary>Regelmaessig: veraltete Verbindungen weg, im aktiven Fenster nachfuellen.</summary>
     private void MaintainPool()
     {
-        foreach (var (key, q) in _pool)
+        foreach (var kv in _pool)
         {
+            var (key, q) = (kv.Key, kv.Value);
             bool active = _lastUse.TryGetValue(key, out var last) && DateTime.UtcNow - last < PoolActiveWindow;
             var keep = new List<(ClientWebSocket, DateTime)>();
             while (q.TryDequeue(out var item))
@@ -330,7 +334,9 @@ public sealed class TunnelClientService : IDisposable
         {
             using var probe = new TcpClient();
             using var cts = new CancellationTokenSource(TimeSpan.FromMilliseconds(1200));
-            await probe.ConnectAsync(t.Address, port, cts.Token);
+            var connect = probe.ConnectAsync(t.Address, port);
+            if (await Task.WhenAny(connect, Task.Delay(Timeout.Infinite, cts.Token)) != connect) throw new TimeoutException();
+            await connect;
             direct = true;
         }
         catch { }
@@ -343,8 +349,8 @@ public sealed class TunnelClientService : IDisposable
     private async Task PipeAsync(NetworkStream a, NetworkStream b)
     {
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(_cts.Token);
-        var t1 = a.CopyToAsync(b, cts.Token);
-        var t2 = b.CopyToAsync(a, cts.Token);
+        var t1 = a.CopyToAsync(b, 81920, cts.Token);
+        var t2 = b.CopyToAsync(a, 81920, cts.Token);
         await Task.WhenAny(t1, t2);
         cts.Cancel();
     }
@@ -356,8 +362,8 @@ public sealed class TunnelClientService : IDisposable
         {
             var buf = new byte[64 * 1024];
             int n;
-            while ((n = await local.ReadAsync(buf, cts.Token)) > 0)
-                await ws.SendAsync(buf.AsMemory(0, n), WebSocketMessageType.Binary, true, cts.Token);
+            while ((n = await local.ReadAsync(buf, 0, buf.Length, cts.Token)) > 0)
+                await ws.SendAsync(new ArraySegment<byte>(buf, 0, n), WebSocketMessageType.Binary, true, cts.Token);
         });
         var down = Task.Run(async () =>
         {
@@ -366,7 +372,7 @@ public sealed class TunnelClientService : IDisposable
             {
                 var r = await ws.ReceiveAsync(new ArraySegment<byte>(buf), cts.Token);
                 if (r.MessageType == WebSocketMessageType.Close) break;
-                await local.WriteAsync(buf.AsMemory(0, r.Count), cts.Token);
+                await local.WriteAsync(buf, 0, r.Count, cts.Token);
             }
         });
         await Task.WhenAny(up, down);
@@ -453,6 +459,5 @@ public sealed class TunnelClientService : IDisposable
             while (q.TryDequeue(out var item)) Discard(item.ws);
         foreach (var l in _listeners) { try { l.Stop(); } catch { } }
         _listeners.Clear();
-        _invoker.Dispose();
     }
 }

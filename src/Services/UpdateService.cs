@@ -7,6 +7,9 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.OpenSsl;
+using Org.BouncyCastle.Security;
 
 namespace SyvoNia.Services;
 
@@ -100,13 +103,14 @@ public static class UpdateService
         var sigB64 = await http.GetStringAsync(ManifestUrl + ".sig");
 
         // Signatur prüfen, bevor auch nur ein Wert aus dem Manifest gelesen wird
-        using var ecdsa = ECDsa.Create();
-        ecdsa.ImportFromPem(PublicKeyPem);
+        var ecdsa = SignerUtilities.GetSigner("SHA-256withECDSA");
+        ecdsa.Init(false, (AsymmetricKeyParameter)new PemReader(new StringReader(PublicKeyPem)).ReadObject());
         // A sig file that isn't Base64 throws here to the caller instead of returning null.
         var sig = Convert.FromBase64String(sigB64.Trim());
         // Expects a DER-encoded ECDSA signature over the raw manifest bytes; a raw r||s signature
-        // fails. VerifyData hashes with SHA-256 itself.
-        if (!ecdsa.VerifyData(bytes, sig, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence))
+        // fails. The signer hashes with SHA-256 itself.
+        ecdsa.BlockUpdate(bytes, 0, bytes.Length);
+        if (!ecdsa.VerifySignature(sig))
         {
             AppLogger.Log("[Update] Manifest-Signatur ungültig – ignoriert");
             return null;
@@ -150,8 +154,8 @@ public static class UpdateService
             using var http = new HttpClient { Timeout = TimeSpan.FromMinutes(15) };
             // Downloads to a temporary name, so a partial file never carries the target name.
             var tmp = target + ".download";
-            await using (var src = await http.GetStreamAsync(uri))
-            await using (var dst = File.Create(tmp))
+            using (var src = await http.GetStreamAsync(uri))
+            using (var dst = File.Create(tmp))
                 await src.CopyToAsync(dst);
             if (!Sha(tmp).Equals(m.Sha256, StringComparison.OrdinalIgnoreCase))
             {
@@ -159,7 +163,8 @@ public static class UpdateService
                 AppLogger.Log("[Update] SHA-256 stimmt nicht – verworfen");
                 return false;
             }
-            File.Move(tmp, target, true);
+            if (File.Exists(target)) File.Delete(target);
+            File.Move(tmp, target);
         }
 
         // Also runs for a reused copy. When the manifest has Signed false, only the hash guards
@@ -263,7 +268,7 @@ public static class UpdateService
             if (p == null) return false;
             // An exit within probe counts only with code 0. An installer still running after probe
             // counts as started.
-            if (p.WaitForExit(probe))
+            if (p.WaitForExit((int)probe.TotalMilliseconds))
             {
                 AppLogger.Log($"[Update] Installer beendet mit Code {p.ExitCode}");
                 return p.ExitCode == 0;
@@ -287,7 +292,8 @@ public static class UpdateService
     private static string Sha(string file)
     {
         using var s = File.OpenRead(file);
-        return Convert.ToHexString(SHA256.HashData(s));
+        using var sha = SHA256.Create();
+        return BitConverter.ToString(sha.ComputeHash(s)).Replace("-", "");
     }
 
     // Versionen auf drei Teile normieren: fehlender Build bedeutet 0

@@ -85,7 +85,7 @@ public class UploadGuardService
                     if (_done.Contains(key)) continue;
                     // ReadNewForbidden returns each path at most once, so each tick adds at most
                     // 1. With a threshold of 3, the third tick that shows a 403 for a file acts.
-                    _failures[key] = _failures.GetValueOrDefault(key) + 1;
+                    _failures[key] = (_failures.TryGetValue(key, out var n) ? n : 0) + 1;
                     if (_failures[key] >= ClientSettings.Current.UploadGuardFailures)
                         await HandleAsync(d, path, key);
                 }
@@ -105,7 +105,7 @@ public class UploadGuardService
         {
             using var fs = new FileStream(log, FileMode.Open, FileAccess.Read,
                 FileShare.ReadWrite | FileShare.Delete);
-            var off = _offsets.GetValueOrDefault(d.ShareName);
+            _offsets.TryGetValue(d.ShareName, out var off);
             // A log that is shorter than the saved offset has been truncated or recreated, so it
             // is read from the start.
             if (off > fs.Length) off = 0;
