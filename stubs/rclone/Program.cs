@@ -81,24 +81,27 @@ static class Program
         listener.Prefixes.Add("http://" + opts["--rc-addr"] + "/");
         listener.Start();
         _ = Task.Run(() => ServeRc(listener));
+        // Erst wenn die RC-API läuft, erscheint das Laufwerk
+        Directory.CreateDirectory(_root);
+        File.WriteAllText(Path.Combine(_root, ".pid"), Process.GetCurrentProcess().Id.ToString());
 
         // Laufwerk erscheint sofort, der Inhalt folgt (wie rclone: Auflisten im Hintergrund)
         Log("INFO", $"{_remote}: Mounted on {_root}");
         _ = Task.Run(() => RefreshAsync("", true));
 
-        while (!_quit)
+        // Ende nur über core/quit (Environment.Exit, nachdem das Laufwerk entfernt ist)
+        while (true)
         {
-            try { UploadChanged(); } catch (Exception ex) { Log("ERROR", "upload scan: " + ex.Message); }
+            try { if (!_quit) UploadChanged(); } catch (Exception ex) { Log("ERROR", "upload scan: " + ex.Message); }
             Thread.Sleep(1000);
         }
-        return 0;
     }
 
     // ---------------------------------------------------------------- Laufwerk
 
     static string Local(string rel) => _root + rel.Replace('/', '\\');
 
-    /// <summary>Belegt die Wurzel; eine verwaiste eines beendeten Prozesses wird abgeräumt.</summary>
+    /// <summary>Prüft die Wurzel; eine verwaiste eines beendeten Prozesses wird abgeräumt.</summary>
     static bool ClaimMountpoint()
     {
         var pidFile = Path.Combine(_root, ".pid");
@@ -111,8 +114,11 @@ static class Program
             }
             RemoveDrive();
         }
-        Directory.CreateDirectory(_root);
-        File.WriteAllText(pidFile, Process.GetCurrentProcess().Id.ToString());
+        var self = Process.GetCurrentProcess().Id;
+        // Wie bei WinFsp verschwindet das Laufwerk auch, wenn der Prozess hart beendet wird
+        Process.Start(new ProcessStartInfo("sh", $"-c \"while kill -0 {self} 2>/dev/null; do sleep 0.2; done; " +
+            $"[ \\\"$(cat '{_root}'/.pid 2>/dev/null)\\\" = {self} ] && rm -rf -- '{_root}'*\"")
+            { UseShellExecute = false });
         return true;
     }
 
@@ -362,6 +368,7 @@ static class Program
             }
             var bytes = Encoding.UTF8.GetBytes(json);
             ctx.Response.StatusCode = status;
+            ctx.Response.KeepAlive = !_quit;
             ctx.Response.ContentType = "application/json";
             ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
             ctx.Response.Close();
