@@ -19,6 +19,9 @@ mkdir -p "$RUN/server/shares/Dokumente/Videos"
 [ -f "$RUN/work/drivers/etc/hosts" ] || printf '127.0.0.1 localhost\r\n' > "$RUN/work/drivers/etc/hosts"
 echo "<h1>Intranet (Tunnelziel)</h1>" > "$RUN/intranet/index.html"
 
+# Nach einem neuen Build den eingebetteten rclone-Stand-in neu auspacken
+rm -f "$RUN/data/SyvoNia/rclone.version"
+
 # WinFsp-Stand-in: Schlüssel des Installers mit InstallDir; Run-Schlüssel für den Autostart
 export HOME="$RUN/home"
 csharp -e "Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@\"SOFTWARE\\WinFsp\").SetValue(\"InstallDir\", \"$RUN/winfsp\");

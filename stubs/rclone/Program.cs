@@ -79,6 +79,8 @@ static class Program
 
         var listener = new HttpListener();
         listener.Prefixes.Add("http://" + opts["--rc-addr"] + "/");
+        // Der Client ruft die RC-API auch als localhost auf
+        listener.Prefixes.Add("http://localhost:" + opts["--rc-addr"].Split(':').Last() + "/");
         listener.Start();
         _ = Task.Run(() => ServeRc(listener));
         // Erst wenn die RC-API läuft, erscheint das Laufwerk
