@@ -99,7 +99,7 @@ static class Program
             }
 
 
-            Application.Run(new StartupContext(args));
+            using (var startup = new StartupContext(args)) Application.Run(startup);
         }
         finally
         {

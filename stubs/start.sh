@@ -40,7 +40,7 @@ if [ -z "${DISPLAY:-}" ]; then
   export DISPLAY=:77
   sleep 1
 fi
-if command -v trayer >/dev/null; then
+if command -v trayer >/dev/null && ! pgrep -x trayer >/dev/null; then
   trayer --edge bottom --align right --widthtype pixel --width 200 --heighttype pixel --height 32 >/dev/null 2>&1 &
   pids+=($!)
 fi

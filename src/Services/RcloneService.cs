@@ -24,7 +24,7 @@ public static class RcloneService
 
     /// <summary>
     /// Beendet die rclone-Prozesse, die die letzte Sitzung vermerkt und laufen gelassen hat.
-    /// Ein Eintrag gilt nur, wenn Prozess-ID und Startzeit übereinstimmen.
+    /// Ein Eintrag gilt nur, wenn Prozess-ID und Startzeit übereinstimmen (eine neu vergebene ID zählt nicht).
     /// </summary>
     public static void CleanupOnStartup()
     {
@@ -37,7 +37,8 @@ public static class RcloneService
             try
             {
                 using var p = Process.GetProcessById(pid);
-                if (p.StartTime.ToUniversalTime().Ticks != started) continue;
+                // Mono liefert die Startzeit je Prozess leicht verschieden: eine Sekunde Spielraum
+                if (Math.Abs(p.StartTime.ToUniversalTime().Ticks - started) > TimeSpan.TicksPerSecond) continue;
                 p.Kill();
                 p.WaitForExit(5000);
                 AppLogger.Log($"[Rclone] Alter Mount beendet (PID {pid})");

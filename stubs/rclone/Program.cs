@@ -118,7 +118,8 @@ static class Program
         }
         var self = Process.GetCurrentProcess().Id;
         // Wie bei WinFsp verschwindet das Laufwerk auch, wenn der Prozess hart beendet wird
-        Process.Start(new ProcessStartInfo("sh", $"-c \"while kill -0 {self} 2>/dev/null; do sleep 0.2; done; " +
+        // (beendet heißt hier: weg oder Zombie)
+        Process.Start(new ProcessStartInfo("sh", $"-c \"while s=$(cut -d' ' -f3 /proc/{self}/stat 2>/dev/null) && [ $s != Z ]; do sleep 0.1; done; " +
             $"[ \\\"$(cat '{_root}'/.pid 2>/dev/null)\\\" = {self} ] && rm -rf -- '{_root}'*\"")
             { UseShellExecute = false });
         return true;
