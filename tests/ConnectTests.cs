@@ -150,11 +150,13 @@ public class ConnectTests
         RcloneService.UnmountAll();
 
         var again = await Ui.Run(() => new StartupContext(new[] { "--show-login" }));
-        Wait.Until(() => Ui.Run(() => Application.OpenForms.OfType<LoginForm>().Any()).Result, 30);
+        // Der Login läuft modal: nur über das Formular selbst in den UI-Thread
+        LoginForm? login = null;
+        Wait.Until(() => (login = Application.OpenForms.OfType<LoginForm>().FirstOrDefault()) != null && login.IsHandleCreated, 30);
         Assert.False(Directory.Exists(@"S:\"));
-        await Ui.Run(() => Application.OpenForms.OfType<LoginForm>().Single().Close());
-        Wait.Until(() => Ui.Run(() => !Application.OpenForms.OfType<LoginForm>().Any()).Result);
-        Assert.Null(await Ui.Run(() => Ui.Field<TrayApplicationContext?>(again, "_tray")));
+        login!.BeginInvoke(new Action(login.Close));
+        Wait.Until(() => login.IsDisposed);
+        Assert.Null(Ui.Field<TrayApplicationContext?>(again, "_tray"));
         File.Delete(AppConfig.SettingsPath);
     }
 }
