@@ -149,14 +149,24 @@ public class ConnectTests
         await Ui.Run(() => start.Dispose());
         RcloneService.UnmountAll();
 
-        var again = await Ui.Run(() => new StartupContext(new[] { "--show-login" }));
-        // Der Login läuft modal: nur über das Formular selbst in den UI-Thread
-        LoginForm? login = null;
-        Wait.Until(() => (login = Application.OpenForms.OfType<LoginForm>().FirstOrDefault()) != null && login.IsHandleCreated, 30);
-        Assert.False(Directory.Exists(@"S:\"));
-        login!.BeginInvoke(new Action(login.Close));
-        Wait.Until(() => login.IsDisposed);
-        Assert.Null(Ui.Field<TrayApplicationContext?>(again, "_tray"));
+        // --show-login: das Programm selbst starten, es zeigt den Login statt zu verbinden
+        using var winFsp = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SOFTWARE\WinFsp")!;
+        var before = winFsp.GetValue("InstallDir");
+        winFsp.SetValue("InstallDir", _s.WorkDir);
+        var exe = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(
+            Path.Combine(AppContext.BaseDirectory, "SyvoNia.exe"), "--show-login") { UseShellExecute = false })!;
+        try
+        {
+            Wait.Until(() => File.ReadAllText(AppConfig.LogFile).Contains("--show-login Flag erkannt"), 60);
+            Thread.Sleep(3000);
+            Assert.False(exe.HasExited);
+            Assert.False(Directory.Exists(@"S:\"));
+        }
+        finally
+        {
+            exe.Kill();
+            if (before != null) winFsp.SetValue("InstallDir", before); else winFsp.DeleteValue("InstallDir");
+        }
         File.Delete(AppConfig.SettingsPath);
     }
 }
