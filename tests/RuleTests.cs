@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using SyvoNia.Forms;
 using SyvoNia.Models;
 using SyvoNia.Services;
@@ -44,24 +43,14 @@ public class RuleTests
     [Fact]
     public void PendingInstaller_IsDroppedWhenChangedAfterDownloadOrNotNewer()
     {
-        var updates = Directory.CreateDirectory(Path.Combine(AppConfig.AppDir, "updates")).FullName;
-        var installer = Path.Combine(updates, "SyvoNia-Setup-9.9.9.exe");
-        void Pending(string version)
-        {
-            File.WriteAllText(installer, "Installer");
-            string sha;
-            using (var h = SHA256.Create()) sha = BitConverter.ToString(h.ComputeHash(File.ReadAllBytes(installer))).Replace("-", "");
-            File.WriteAllText(Path.Combine(updates, "pending.json"), $"{{\"Version\":\"{version}\",\"Path\":\"{installer}\",\"Sha256\":\"{sha}\"}}");
-        }
-
-        Pending("9.9.9");
+        var installer = Updates.WritePending("9.9.9");
+        var updates = Path.GetDirectoryName(installer)!;
         Assert.Equal(installer, UpdateService.GetPendingInstaller());
         File.AppendAllText(installer, "verändert");
         Assert.Null(UpdateService.GetPendingInstaller());
         Assert.False(Directory.Exists(updates));
 
-        Directory.CreateDirectory(updates);
-        Pending(UpdateService.CurrentVersion);
+        Updates.WritePending(UpdateService.CurrentVersion);
         Assert.Null(UpdateService.GetPendingVersion());
         Assert.False(Directory.Exists(updates));
     }

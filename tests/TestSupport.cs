@@ -169,6 +169,22 @@ public static class Ui
         target.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(target, null);
 }
 
+public static class Updates
+{
+    /// <summary>Legt einen vorgemerkten Installer an, wie DownloadAsync ihn hinterlässt.</summary>
+    public static string WritePending(string version)
+    {
+        var updates = Directory.CreateDirectory(Path.Combine(AppConfig.AppDir, "updates")).FullName;
+        var installer = Path.Combine(updates, "SyvoNia-Setup-" + version + ".exe");
+        File.WriteAllText(installer, "kein Installer");
+        string sha;
+        using (var h = System.Security.Cryptography.SHA256.Create())
+            sha = BitConverter.ToString(h.ComputeHash(File.ReadAllBytes(installer))).Replace("-", "");
+        File.WriteAllText(Path.Combine(updates, "pending.json"), $"{{\"Version\":\"{version}\",\"Path\":\"{installer}\",\"Sha256\":\"{sha}\"}}");
+        return installer;
+    }
+}
+
 public static class Wait
 {
     public static void Until(Func<bool> condition, int seconds = 30)

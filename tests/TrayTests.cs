@@ -1,5 +1,4 @@
 using System.Net.Sockets;
-using System.Security.Cryptography;
 using System.Text;
 using SyvoNia.Forms;
 using SyvoNia.Models;
@@ -189,12 +188,7 @@ public class TrayTests
     [Fact]
     public async Task Update_PendingOffersPostponeUntilMaxThenOnlyInstall()
     {
-        var updates = Directory.CreateDirectory(Path.Combine(AppConfig.AppDir, "updates")).FullName;
-        var installer = Path.Combine(updates, "SyvoNia-Setup-9.9.9.exe");
-        File.WriteAllText(installer, "kein Installer");
-        string sha;
-        using (var s = SHA256.Create()) sha = BitConverter.ToString(s.ComputeHash(File.ReadAllBytes(installer))).Replace("-", "");
-        File.WriteAllText(Path.Combine(updates, "pending.json"), $"{{\"Version\":\"9.9.9\",\"Path\":\"{installer}\",\"Sha256\":\"{sha}\"}}");
+        Updates.WritePending("9.9.9");
 
         var tray = await StartTrayAsync();
         try
