@@ -31,6 +31,7 @@ public class TrayApplicationContext : ApplicationContext
     // Übertragungen: RC core/stats je Laufwerk etwa einmal pro Sekunde
     private readonly System.Windows.Forms.Timer _transferTimer = new() { Interval = 1000 };
     private readonly HttpClient _rc = RcloneRc.CreateClient(TimeSpan.FromSeconds(3));
+    private static readonly JsonSerializerOptions StatsJson = new() { PropertyNameCaseInsensitive = true };
     private readonly Dictionary<string, (TransferInfo Transfer, MountedDrive Drive)> _largeDownloads = new();
     private readonly HashSet<string> _cancelledGroups = new();
     private bool _polling;
@@ -242,8 +243,7 @@ public class TrayApplicationContext : ApplicationContext
                 {
                     using var resp = await _rc.PostAsync($"http://127.0.0.1:{drive.RcPort}/core/stats",
                         new StringContent("{}", Encoding.UTF8, "application/json"));
-                    var stats = JsonSerializer.Deserialize<RcStats>(await resp.Content.ReadAsStringAsync(),
-                        new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+                    var stats = JsonSerializer.Deserialize<RcStats>(await resp.Content.ReadAsStringAsync(), StatsJson);
                     foreach (var t in stats?.Transferring ?? new List<RcTransfer>())
                     {
                         current.Add((new TransferInfo

@@ -239,11 +239,11 @@ public static class RcloneService
             mounts = _mounts.ToList();
             _mounts.Clear();
         }
+        using var rc = RcloneRc.CreateClient(TimeSpan.FromSeconds(5));
         foreach (var (drive, process) in mounts)
         {
             try
             {
-                using var rc = RcloneRc.CreateClient(TimeSpan.FromSeconds(5));
                 Task.Run(() => rc.PostAsync($"http://127.0.0.1:{drive.RcPort}/core/quit",
                     new StringContent("{}", Encoding.UTF8, "application/json"))).Wait(5000);
             }
