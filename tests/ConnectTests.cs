@@ -153,6 +153,7 @@ public class ConnectTests
         using var winFsp = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SOFTWARE\WinFsp")!;
         var before = winFsp.GetValue("InstallDir");
         winFsp.SetValue("InstallDir", _s.WorkDir);
+        winFsp.Flush(); // Mono schreibt den Schlüssel erst dann auf die Platte, wo das gestartete Programm ihn liest
         var exe = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(
             Path.Combine(AppContext.BaseDirectory, "SyvoNia.exe"), "--show-login") { UseShellExecute = false })!;
         try
