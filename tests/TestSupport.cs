@@ -80,6 +80,10 @@ public sealed class StandIns : IDisposable
     /// <summary>Datei im Share-Ordner des Servers.</summary>
     public string ShareFile(string share, string rel) => Path.Combine(DataDir, "shares", share, rel);
 
+    /// <summary>Antwortlänge des Echo-Dienstes: mehr als eine WebSocket-Nachricht (64 KB).</summary>
+    public const int EchoBytes = 100_000;
+
+    /// <summary>Echo-Dienst: wiederholt die erste Anfrage auf EchoBytes Bytes und schließt dann die Verbindung.</summary>
     private async Task EchoLoopAsync()
     {
         while (true)
@@ -89,9 +93,10 @@ public sealed class StandIns : IDisposable
             {
                 using var c = client;
                 var buf = new byte[4096];
-                int n;
-                while ((n = await c.GetStream().ReadAsync(buf, 0, buf.Length)) > 0)
-                    await c.GetStream().WriteAsync(buf, 0, n);
+                var n = await c.GetStream().ReadAsync(buf, 0, buf.Length);
+                if (n == 0) return;
+                var answer = Enumerable.Range(0, EchoBytes).Select(i => buf[i % n]).ToArray();
+                await c.GetStream().WriteAsync(answer, 0, answer.Length);
             });
         }
     }

@@ -171,13 +171,14 @@ public class TrayTests
             Wait.Until(() => tunnels.HostsReady && tunnels.Targets.Count == 1);
             using var client = new TcpClient();
             Wait.Until(() => { try { client.Connect(HostsFile.LoopbackFor("intranet.example"), 18080); return true; } catch { return false; } });
+            Wait.Until(() => ClickAsync(tray, "Intranet").Result == "Intranet: bereit, 1 Verbindung(en)");
             var stream = client.GetStream();
             stream.Write(Encoding.ASCII.GetBytes("ping"), 0, 4);
-            var buf = new byte[4];
-            var read = 0;
-            while (read < 4) read += stream.Read(buf, read, 4 - read);
-            Assert.Equal("ping", Encoding.ASCII.GetString(buf));
-            Assert.Equal("Intranet: bereit, 1 Verbindung(en)", await ClickAsync(tray, "Intranet"));
+            // Das Ziel antwortet mit mehr als einer WebSocket-Nachricht und schließt: alles muss ankommen
+            client.ReceiveTimeout = 30000;
+            var answer = new MemoryStream();
+            stream.CopyTo(answer);
+            Assert.Equal(string.Concat(Enumerable.Repeat("ping", StandIns.EchoBytes / 4)), Encoding.ASCII.GetString(answer.ToArray()));
         }
         finally
         {

@@ -105,8 +105,11 @@ app.Map("/api/tunnel/{name}/{port:int}", async (HttpContext ctx, string name, in
             await ws.SendAsync(buf.AsMemory(0, n), WebSocketMessageType.Binary, true, cts.Token);
     });
     await Task.WhenAny(up, down);
-    cts.Cancel();
+    // Erst die eigene Richtung schließen und die andere auslaufen lassen: ein abgebrochenes
+    // ReceiveAsync bricht den WebSocket ab und verwirft, was noch nicht gesendet ist
     try { await ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "Ende", CancellationToken.None); } catch { }
+    await Task.WhenAny(up, Task.Delay(TimeSpan.FromSeconds(10)));
+    cts.Cancel();
 });
 
 // WebDAV: PROPFIND (Tiefe 0 und 1), GET, PUT
