@@ -2,6 +2,7 @@
 // Client ruft, aus einer JSON-Datei (Benutzer, ihre Shares, Tunnel, Client-Einstellungen)
 // und den Share-Ordnern daneben (shares/<Name>). Aufruf:
 //   dotnet SyvoNia.StubServer.dll --urls http://127.0.0.1:<port> [--data <data.json>]
+using Microsoft.AspNetCore.Http.Features;
 using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Security;
@@ -128,6 +129,8 @@ app.MapMethods("/webdav/{share}/{**path}", new[] { "PROPFIND", "GET", "PUT" }, a
             return File.Exists(full) ? Results.File(full, "application/octet-stream") : Results.NotFound();
         case "PUT":
             if (info.ReadOnly) return Results.StatusCode(403);
+            // Der Server nimmt Dateien jeder Größe an (Kestrel begrenzt sonst auf 30 MB)
+            ctx.Features.Get<IHttpMaxRequestBodySizeFeature>()!.MaxRequestBodySize = null;
             Directory.CreateDirectory(Path.GetDirectoryName(full)!);
             await using (var dst = File.Create(full))
                 await ctx.Request.Body.CopyToAsync(dst);
