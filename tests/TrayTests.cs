@@ -62,6 +62,17 @@ public class TrayTests
             Assert.Contains("Notizen.txt", names);
             Assert.All(shares, s => Assert.Equal("Dokumente", s));
             Assert.Contains("in anderen Freigaben ausgeblendet", await Ui.Run(() => Ui.Field<Label>(window, "_statusLabel").Text));
+
+            // Wird der Text auf ein Zeichen gekürzt, während eine Suche läuft, bleibt die Liste leer
+            var running = await Ui.Run(() =>
+            {
+                var search = (Task)Ui.Call(window, "PerformSearchAsync", "txt")!;
+                Ui.Call(window, "PerformSearchAsync", "t");
+                return search;
+            });
+            await running;
+            Assert.Equal(0, await Ui.Run(() => list.Items.Count));
+            Assert.Equal("Mindestens 2 Zeichen eingeben...", await Ui.Run(() => Ui.Field<Label>(window, "_statusLabel").Text));
         }
         finally
         {

@@ -25,6 +25,7 @@ public class SearchWindow : Form
     private readonly HashSet<string> _allowedShares;
     
     private CancellationTokenSource? _searchCts;
+    private ContextMenuStrip? _contextMenu;
     private int _sortColumn = -1;
     private bool _sortAscending = true;
 
@@ -48,7 +49,7 @@ public class SearchWindow : Form
         Size = new Size(800, 500);
         MinimumSize = new Size(600, 400);
         StartPosition = FormStartPosition.CenterScreen;
-        Icon = SystemIcons.Application;
+        Icon = Services.ResourceHelper.AppIcon;
 
         // Search panel
         var searchPanel = new Panel
@@ -176,6 +177,8 @@ public class SearchWindow : Form
         // queries clear the list and never reach the server.
         if (string.IsNullOrWhiteSpace(trimmedQuery) || trimmedQuery.Length < 2)
         {
+            // Eine noch laufende Suche darf die gerade geleerte Liste nicht wieder füllen
+            _searchCts?.Cancel();
             _resultList.Items.Clear();
             _statusLabel.Text = "Mindestens 2 Zeichen eingeben...";
             return;
@@ -193,7 +196,7 @@ public class SearchWindow : Form
         var sw = Stopwatch.StartNew();
         try
         {
-            var results = await SearchAsync(query, ct);
+            var results = await SearchAsync(trimmedQuery, ct);
             sw.Stop();
             
             // A newer search may have cancelled this token while the request was awaited.
@@ -373,7 +376,9 @@ public class SearchWindow : Form
         var item = _resultList.SelectedItems[0].Tag as SearchResultItem;
         if (item == null) return;
 
-        var menu = new ContextMenuStrip();
+        // Das Menü des letzten Rechtsklicks wird freigegeben, bevor ein neues entsteht
+        _contextMenu?.Dispose();
+        var menu = _contextMenu = new ContextMenuStrip();
         
         menu.Items.Add("📂 Im Explorer öffnen", null, (s, e) => OpenInExplorer(item));
         menu.Items.Add("📄 Datei öffnen", null, (s, e) => OpenFile(item));
@@ -599,6 +604,7 @@ public class SearchWindow : Form
         // closing form.
         _searchCts?.Cancel();
         _debounceTimer?.Dispose();
+        _contextMenu?.Dispose();
         base.OnFormClosing(e);
     }
 }
