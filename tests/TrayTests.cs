@@ -103,6 +103,13 @@ public class TrayTests
             Assert.Contains("Gross.bin: Failed to copy: transfer stopped", File.ReadAllText(Path.Combine(AppConfig.AppDir, "rclone-Dokumente.log")));
             Assert.False(File.Exists(@"S:\Gross.bin"));
             Assert.DoesNotContain("Gross.bin", await BalloonAsync(tray));
+
+            // Kommt die erste Anzeige aus einem Pool-Thread, entsteht das Fenster trotzdem im UI-Thread
+            var fresh = await Ui.Run(() => new TransferProgressForm());
+            var update = Task.Run(() => fresh.UpdateProgress(new TransferInfo { Name = "Film.bin", Size = 1 }, "S: Dokumente", 0));
+            Assert.Same(update, await Task.WhenAny(update, Task.Delay(10000)));
+            Assert.False(await Ui.Run(() => fresh.InvokeRequired));
+            await Ui.Run(() => fresh.Dispose());
         }
         finally
         {

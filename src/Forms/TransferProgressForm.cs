@@ -44,6 +44,10 @@ namespace SyvoNia.Forms
                 workingArea.Right - Width - 10,
                 workingArea.Bottom - Height - 10
             );
+
+            // Fenster-Handle gleich im erzeugenden UI-Thread anlegen: sonst meldet InvokeRequired
+            // vor dem ersten Show false, und ein Aufruf aus einem Pool-Thread baut das Fenster dort.
+            CreateHandle();
         }
 
         /// <summary>
