@@ -134,6 +134,14 @@ public class TrayTests
             Assert.Empty(await Ui.Run(() => Ui.Field<List<MountedDrive>>(tray, "_drives")));
 
             _s.StartServer();
+            // Scheitert der Reconnect (Buchstaben belegt), verbindet der nächste erfolgreiche Ping erneut
+            Directory.CreateDirectory(@"S:\");
+            Directory.CreateDirectory(@"P:\");
+            await (Task)Ui.Call(heartbeat, "CheckConnectionAsync")!;
+            Wait.Until(() => !Ui.Field<bool>(heartbeat, "_isReconnecting") &&
+                             Ui.Run(() => Ui.Field<NotifyIcon>(tray, "_trayIcon").Text).Result.StartsWith("SyvoNia - Reconnect fehlgeschlagen"));
+            Directory.Delete(@"S:\");
+            Directory.Delete(@"P:\");
             await (Task)Ui.Call(heartbeat, "CheckConnectionAsync")!;
             Wait.Until(() => Ui.Run(() => Ui.Field<List<MountedDrive>>(tray, "_drives").Count).Result == 2, 60);
             Assert.True(Directory.Exists(@"S:\") && Directory.Exists(@"P:\"));

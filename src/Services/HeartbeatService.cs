@@ -70,7 +70,7 @@ public class HeartbeatService : IDisposable
             var sw = System.Diagnostics.Stopwatch.StartNew();
             // The client timeout of 10 s surfaces as TaskCanceledException, counted as a failed
             // ping below.
-            var response = await _http.GetAsync($"{_serverUrl}/api/health");
+            using var response = await _http.GetAsync($"{_serverUrl}/api/health");
             sw.Stop();
 
             if (response.IsSuccessStatusCode)
@@ -191,6 +191,8 @@ public class HeartbeatService : IDisposable
         {
             AppLogger.Log("[Heartbeat] Reconnect fehlgeschlagen: " + ex.Message);
             DebugLogger.LogException(ex, "Heartbeat.TryReconnect");
+            // Weiter als getrennt führen, damit der nächste erfolgreiche Ping erneut verbindet
+            _isConnected = false;
 
             _statusCallback?.Invoke(new HeartbeatStatus
             {
@@ -211,7 +213,7 @@ public class HeartbeatService : IDisposable
     {
         try
         {
-            var response = await _http.GetAsync($"{_serverUrl}/api/health");
+            using var response = await _http.GetAsync($"{_serverUrl}/api/health");
             // Same rule as the periodic check: a 401 counts as reachable. This manual test leaves
             // the failure count untouched.
             return response.IsSuccessStatusCode || response.StatusCode == System.Net.HttpStatusCode.Unauthorized;
