@@ -11,7 +11,7 @@ namespace SyvoNia;
 static class Program
 {
     [STAThread]
-    static async Task Main(string[] args)
+    static void Main(string[] args)
     {
         // Must run before any form or message box is created so visual styles and DPI settings
         // apply to all UI.
@@ -53,7 +53,8 @@ static class Program
         }
 
         // Rclone installieren
-        if (!await RcloneService.EnsureRcloneInstalledAsync())
+        // Synchron gewartet: so bleibt Main im STA-Thread, in dem danach Formulare und Nachrichtenschleife laufen
+        if (!RcloneService.EnsureRcloneInstalledAsync().GetAwaiter().GetResult())
         {
             MessageBox.Show("Rclone konnte nicht installiert werden.", "Fehler", MessageBoxButtons.OK, MessageBoxIcon.Error);
             return;
@@ -76,7 +77,7 @@ static class Program
             var password = settings.DecryptPassword();
             // An empty result means no drive was mounted, which counts as a failed auto-connect
             // and falls through to the login dialog.
-            var mountedDrives = await RcloneService.ConnectAsync(settings.ServerUrl, settings.Username, password);
+            var mountedDrives = RcloneService.ConnectAsync(settings.ServerUrl, settings.Username, password).GetAwaiter().GetResult();
             if (mountedDrives.Count > 0)
             {
                 using var trayContext = new TrayApplicationContext(mountedDrives, settings.ServerUrl, settings.Username, password);
