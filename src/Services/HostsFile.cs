@@ -141,9 +141,9 @@ namespace SyvoNia.Services
                     lines.Add(End);
                 }
 
-                // ASCII is enough here because ValidHost and ValidIp admit only ASCII characters.
-                // Lines are CRLF-terminated.
-                File.WriteAllText(FilePath, string.Join("\r\n", lines) + "\r\n", Encoding.ASCII);
+                // UTF-8 ohne BOM, so wie ReadAllLines liest: fremde Zeilen mit Umlauten bleiben
+                // erhalten. Zeilenende CRLF.
+                File.WriteAllText(FilePath, string.Join("\r\n", lines) + "\r\n", new UTF8Encoding(false));
 
                 try
                 {
