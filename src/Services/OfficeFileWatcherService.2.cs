@@ -338,7 +338,8 @@ public class OfficeFileWatcherService : IDisposable
             
             sw.Stop();
             DebugLogger.LogResponse("POST", refreshUrl, (int)response.StatusCode, responseBody, sw.ElapsedMilliseconds);
-            // Logged as done for any status code, including error responses.
+            // Ein Fehlerstatus landet als Ausnahme im Fehler-Log unten, nicht als Erfolg.
+            response.EnsureSuccessStatusCode();
             AppLogger.Log($"[OfficeWatcher] Laufwerk {driveLetter}: vollständig refreshed");
         }
         catch (Exception ex)

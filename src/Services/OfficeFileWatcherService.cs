@@ -421,7 +421,8 @@ namespace SyvoNia.Services
                 
                 DebugLogger.LogResponse("POST", refreshUrl, (int)response.StatusCode, respBody, sw.ElapsedMilliseconds);
                 
-                // This is logged whatever status code came back.
+                // Ein Fehlerstatus landet als Ausnahme im Fehler-Log unten, nicht als Erfolg.
+                response.EnsureSuccessStatusCode();
                 AppLogger.Log($"[OfficeWatcher] Laufwerk {driveLetter}: vollständig refreshed");
             }
             catch (Exception ex)
