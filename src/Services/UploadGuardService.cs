@@ -118,7 +118,8 @@ public class UploadGuardService
                 var m = Forbidden.Match(line);
                 if (m.Success) found.Add(m.Groups["path"].Value.Trim());
             }
-            _offsets[d.ShareName] = fs.Length;
+            // Bis hierher gelesen: was rclone seit dem Dateiende angehängt hat, kommt beim nächsten Tick
+            _offsets[d.ShareName] = fs.Position;
         }
         catch (IOException) { }
         return found.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
