@@ -232,20 +232,23 @@ public static class DebugLogger
 
     private static void FlushQueue()
     {
-        // The timer can fire after disabling; with no writer the queue is simply kept.
-        if (_writer == null) return;
-
-        try
+        // The timer thread and SetEnabled can both flush; the lock keeps the timer from writing
+        // while SetEnabled or ClearLog flushes, disposes or replaces the writer.
+        lock (_lock)
         {
-            // The timer thread and SetEnabled can both flush; the concurrent queue hands each line
-            // to only one of them.
-            while (_logQueue.TryDequeue(out var line))
+            // The timer can fire after disabling; with no writer the queue is simply kept.
+            if (_writer == null) return;
+
+            try
             {
-                _writer.WriteLine(line);
+                while (_logQueue.TryDequeue(out var line))
+                {
+                    _writer.WriteLine(line);
+                }
+                _writer.Flush();
             }
-            _writer.Flush();
+            catch { }
         }
-        catch { }
     }
 
     private static string TruncateForLog(string text, int maxLength)

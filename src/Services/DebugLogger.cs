@@ -30,8 +30,8 @@ public static class DebugLogger
 
     static DebugLogger()
     {
-        // The flush runs every 500 ms on a thread-pool thread, not under the lock, so writes from
-        // callers only ever touch the concurrent queue.
+        // The flush runs every 500 ms on a thread-pool thread under the lock; writes from callers
+        // only ever touch the concurrent queue.
         _flushTimer = new System.Timers.Timer(500);
         _flushTimer.Elapsed += (s, e) => FlushQueue();
         _flushTimer.AutoReset = true;
@@ -246,23 +246,26 @@ public static class DebugLogger
     }
 
     /// <summary>
-    /// Called by the timer and by SetEnabled, possibly at the same time; the queue hands each
-    /// message to only one of them, and write errors are swallowed so logging never throws into the
-    /// app.
+    /// Called by the timer and by SetEnabled; the lock keeps the timer from writing while
+    /// SetEnabled or ClearLog flushes, disposes or replaces the writer. Write errors are swallowed
+    /// so logging never throws into the app.
     /// </summary>
     private static void FlushQueue()
     {
-        if (_writer == null) return;
-
-        try
+        lock (_lock)
         {
-            while (_logQueue.TryDequeue(out var msg))
+            if (_writer == null) return;
+
+            try
             {
-                _writer.WriteLine(msg);
+                while (_logQueue.TryDequeue(out var msg))
+                {
+                    _writer.WriteLine(msg);
+                }
+                _writer.Flush();
             }
-            _writer.Flush();
+            catch { }
         }
-        catch { }
     }
 
     private static string TruncateForLog(string text, int maxLength)
