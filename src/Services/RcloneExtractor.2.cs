@@ -80,14 +80,15 @@ public static class RcloneExtractor
         {
             try 
             { 
-                // If delete fails, the running or locked exe is moved aside; the move throws if an
-                // earlier ".old" file is still present.
+                // If delete fails, the running or locked exe is moved aside; an earlier ".old" file
+                // is removed first, since the move would throw on it.
                 File.Delete(targetPath); 
             }
             catch 
             {
                 // Datei ist gesperrt - umbenennen
                 var oldPath = targetPath + ".old";
+                File.Delete(oldPath);
                 File.Move(targetPath, oldPath);
             }
         }

@@ -66,7 +66,8 @@ public static class RcloneExtractor
         if (File.Exists(targetPath))
         {
             try { File.Delete(targetPath); }
-            catch { File.Move(targetPath, targetPath + ".old"); }
+            // Ein .old vom letzten Update zuerst entfernen, sonst scheitert Move
+            catch { File.Delete(targetPath + ".old"); File.Move(targetPath, targetPath + ".old"); }
         }
 
         using var fileStream = new FileStream(targetPath, FileMode.Create);
