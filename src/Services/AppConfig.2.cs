@@ -38,7 +38,11 @@ public static class AppConfig
                 Directory.Delete(CacheDir, true);
                 Directory.CreateDirectory(CacheDir);
             }
-            catch { }
+            catch
+            {
+                // Gesperrte Dateien bleiben: gezählt wird nur, was wirklich weg ist
+                size = Math.Max(0, size - GetCacheSize());
+            }
         }
         return size;
     }

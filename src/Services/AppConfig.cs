@@ -67,7 +67,8 @@ public static class AppConfig
             }
             catch
             {
-                // Teilweise verwendete Dateien – was geht, geht.
+                // Teilweise verwendete Dateien – was geht, geht: gezählt wird nur, was wirklich weg ist.
+                freed = Math.Max(0, freed - GetCacheSize());
             }
         }
         return freed;
