@@ -73,7 +73,7 @@ namespace SyvoNia.Services
             _isRunning = true;
             
             AppLogger.Log($"[OfficeWatcher] Deaktiviert (ENABLE_FILE_WATCHER = false)");
-            DebugLogger.Log("OfficeFileWatcher DEAKTIVIERT - keine Überwachung aktiv", "Start", "/Users/devuser/Projects/syvonia/client-windows/Services/OfficeFileWatcherService.cs", 49);
+            DebugLogger.Log("OfficeFileWatcher DEAKTIVIERT - keine Überwachung aktiv");
         }
 
         /// <summary>
@@ -85,7 +85,7 @@ namespace SyvoNia.Services
             if (!_isRunning || _mountedDrives == null)
                 return;
             
-            DebugLogger.Log("StartWatchersDelayed", "StartWatchersDelayed", "/Users/devuser/Projects/syvonia/client-windows/Services/OfficeFileWatcherService.cs", 63);
+            DebugLogger.Log("StartWatchersDelayed");
             
             foreach (var drive in _mountedDrives)
             {
@@ -94,7 +94,7 @@ namespace SyvoNia.Services
                     var root = drive.DriveLetter + ":\\";
                     
                     // Prüfe ob Laufwerk verfügbar ist
-                    DebugLogger.Log($"  Prüfe {root}...", "StartWatchersDelayed", "/Users/devuser/Projects/syvonia/client-windows/Services/OfficeFileWatcherService.cs", 70);
+                    DebugLogger.Log($"  Prüfe {root}...");
                     
                     int retries = 0;
                     // Waits up to 10 × 500 ms = 5 seconds per drive, blocking the calling thread.
@@ -107,7 +107,7 @@ namespace SyvoNia.Services
                     if (!Directory.Exists(root))
                     {
                         AppLogger.Log($"[OfficeWatcher] {root} nicht verfügbar");
-                        DebugLogger.Log($"  {root} nicht verfügbar nach {retries} Versuchen", "StartWatchersDelayed", "/Users/devuser/Projects/syvonia/client-windows/Services/OfficeFileWatcherService.cs", 82);
+                        DebugLogger.Log($"  {root} nicht verfügbar nach {retries} Versuchen");
                         continue;
                     }
                     
@@ -160,7 +160,7 @@ namespace SyvoNia.Services
                         }
 
                         AppLogger.Log($"[OfficeWatcher] Überwache {root} ({drive.ShareName})");
-                        DebugLogger.Log($"  Watcher aktiv: {root}", "StartWatchersDelayed", "/Users/devuser/Projects/syvonia/client-windows/Services/OfficeFileWatcherService.cs", 114);
+                        DebugLogger.Log($"  Watcher aktiv: {root}");
                     }
                     catch (Exception ex)
                     {
@@ -170,7 +170,7 @@ namespace SyvoNia.Services
                 }
                 
                 AppLogger.Log($"[OfficeWatcher] {_watchers.Count} Watcher aktiv");
-                DebugLogger.Log($"Watcher komplett: {_watchers.Count} aktiv", "StartWatchersDelayed", "/Users/devuser/Projects/syvonia/client-windows/Services/OfficeFileWatcherService.cs", 124);
+                DebugLogger.Log($"Watcher komplett: {_watchers.Count} aktiv");
             }
 
         /// <summary>
@@ -184,7 +184,7 @@ namespace SyvoNia.Services
             // The flag is cleared first, so refreshes still waiting in their delay return without
             // posting.
             _isRunning = false;
-            DebugLogger.Log("OfficeFileWatcher Stop", "Stop", "/Users/devuser/Projects/syvonia/client-windows/Services/OfficeFileWatcherService.cs", 132);
+            DebugLogger.Log("OfficeFileWatcher Stop");
 
             lock (_lock)
             {
@@ -281,7 +281,7 @@ namespace SyvoNia.Services
                     {
                         if (DateTime.Now - lastRefresh < _debounceTime)
                         {
-                            DebugLogger.Log($"  Debounce: {fileName} (letzte Änderung vor {(DateTime.Now - lastRefresh).TotalMilliseconds:F0}ms)", "OnOfficeFileChanged", "/Users/devuser/Projects/syvonia/client-windows/Services/OfficeFileWatcherService.cs", 199);
+                            DebugLogger.Log($"  Debounce: {fileName} (letzte Änderung vor {(DateTime.Now - lastRefresh).TotalMilliseconds:F0}ms)");
                             return; // Zu schnell, ignorieren
                         }
                     }
@@ -374,11 +374,11 @@ namespace SyvoNia.Services
             }
             catch (HttpRequestException hex)
             {
-                DebugLogger.Log($"VFS Refresh HttpException: {hex.Message}", "RefreshVfsCacheAsync", "/Users/devuser/Projects/syvonia/client-windows/Services/OfficeFileWatcherService.cs", 259);
+                DebugLogger.Log($"VFS Refresh HttpException: {hex.Message}");
             }
             catch (TaskCanceledException)
             {
-                DebugLogger.Log("VFS Refresh Timeout", "RefreshVfsCacheAsync", "/Users/devuser/Projects/syvonia/client-windows/Services/OfficeFileWatcherService.cs", 263);
+                DebugLogger.Log("VFS Refresh Timeout");
             }
             catch (Exception ex)
             {
@@ -401,7 +401,7 @@ namespace SyvoNia.Services
             if (drive == null)
                 return;
 
-            DebugLogger.Log($"RefreshDriveAsync: {driveLetter}", "RefreshDriveAsync", "/Users/devuser/Projects/syvonia/client-windows/Services/OfficeFileWatcherService.cs", 282);
+            DebugLogger.Log($"RefreshDriveAsync: {driveLetter}");
 
             try
             {
