@@ -112,12 +112,12 @@ namespace SyvoNia.Services
                     var raw = Encoding.UTF8.GetString(Convert.FromBase64String(arg));
                     foreach (var pair in raw.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
                     {
-                        var idx = pair.Split(new[] { '=' }, 2);
-                        if (idx.Length != 2 || !ValidIp.IsMatch(idx[0]) || !ValidHost.IsMatch(idx[1]))
+                        var parts = pair.Split(new[] { '=' }, 2);
+                        if (parts.Length != 2 || !ValidIp.IsMatch(parts[0]) || !ValidHost.IsMatch(parts[1]))
                             return 2;
                         // The dictionary ignores case, so a later duplicate host overwrites the
                         // earlier one.
-                        entries[idx[1]] = idx[0];
+                        entries[parts[1]] = parts[0];
                     }
                 }
 
