@@ -49,7 +49,6 @@ public class SearchWindow : Form
         Size = new Size(800, 500);
         MinimumSize = new Size(600, 400);
         StartPosition = FormStartPosition.CenterScreen;
-        Icon = Services.ResourceHelper.AppIcon;
 
         // Search panel
         var searchPanel = new Panel
