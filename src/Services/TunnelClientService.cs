@@ -411,7 +411,7 @@ public sealed class TunnelClientService : IDisposable
         var user = !string.IsNullOrWhiteSpace(t.Login) ? t.Login!
                  : (_username.Contains('@') || _username.Contains('\\') || string.IsNullOrWhiteSpace(t.Domain)
                     ? _username : t.Domain + "\\" + _username);
-        if (WriteDomainCredential(t.Host, user!, _password))
+        if (WriteDomainCredential(t.Host, user, _password))
             AppLogger.Log($"[Tunnel] Windows-Anmeldung für {t.Host} hinterlegt ({user})");
 
         try
